@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design.Serialization;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
 using System.Security.Policy;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;

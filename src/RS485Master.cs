@@ -7,7 +7,7 @@ namespace PelteTor.Common;
 /// <summary>
 /// Serial-port master for a list of RS485Slave objects. Automatic reconnect is turned off.
 /// </summary>
-public class RS485Master : UARTInterface
+public class RS485Master : UARTHexBase
 {
     public List<RS485Slave> Clients = [];
 

@@ -34,7 +34,7 @@ namespace PelteTor.Common
     {
         public static bool IsLinux()
         {
-            return false;
+            return System.OperatingSystem.IsLinux();
         }
     }
     public class RestartFuncs

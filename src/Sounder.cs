@@ -15,6 +15,18 @@ public class Sounder
 
     public static void Beep(SoundType type)
     {
+        switch (type)
+        {
+            case SoundType.Warning:
+                MessageBeep(Warning);
+                break;
+            case SoundType.Info:
+                MessageBeep(Information);
+                break;
+            case SoundType.Error:
+                MessageBeep(Error);
+                break;
+        }
     }
     /// <summary>
     /// The uint values below are uType codes for MessageBeep.

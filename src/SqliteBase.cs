@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 
-using Microsoft.Data.Sqlite;
-
 using PelteTor.Logger;
 
 namespace PelteTor.Common;
@@ -145,7 +143,7 @@ public class SqliteBase
                 using (SQLiteCommand cmd = CreateAndOpenConn().CreateCommand())
                 {
                     cmd.CommandText = sSQL;
-                    SqliteDataAdapter adapter = new SqliteDataAdapter(cmd);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(cmd);
                     dt = new DataTable();
                     adapter.Fill(dt);
                 }
