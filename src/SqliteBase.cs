@@ -110,12 +110,15 @@ public class SqliteBase
             command.Parameters.AddWithValue("@name", sTable);
             command.Connection = conn;
 
-            var dr = command.ExecuteReader();
+            // Disposed on return, so no open reader keeps the file locked for other connections.
+            using var dr = command.ExecuteReader();
             if (dr.Read())
             {
                 isExist = true;
                 return isExist;
             }
+            // The reader must be closed before the command is reused.
+            dr.Close();
 
             if (!isExist)
             {

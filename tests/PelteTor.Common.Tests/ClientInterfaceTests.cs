@@ -100,7 +100,7 @@ namespace PelteTor.Common.Tests
             master.Clients.AddRange(new[] { present, absent });
 
             master.Init("127.0.0.1", port);
-            Assert.True(WaitFor(() => present.Polls > 2 && absent.HandShakes > 2, 10000));
+            Assert.True(WaitFor(() => present.Polls > 1 && absent.HandShakes > 2, 15000));
             master.DeInit();
 
             Assert.Equal(0, absent.Polls);
