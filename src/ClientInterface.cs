@@ -40,7 +40,7 @@ public class ClientInterface
     }
 
     /// <summary>
-    /// Only starts the run thread; the connection is made there.
+    /// Starts the run and parse threads; the connection is made in the run thread.
     /// </summary>
     public void Init(string ip, int port)
     {

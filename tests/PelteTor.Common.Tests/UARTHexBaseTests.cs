@@ -144,7 +144,9 @@ namespace PelteTor.Common.Tests
             public override bool HandShake()
             {
                 HandShakes++;
-                _exist = _master.SendData(new List<byte> { _addr, 0x00 }, 300).Count > 0;
+                // A late answer of another slave may come in its place: only its own counts.
+                var answer = _master.SendData(new List<byte> { _addr, 0x00 }, 300);
+                _exist = answer.Count > 1 && answer[1] == _addr;
                 return _exist;
             }
 
