@@ -52,7 +52,7 @@ namespace PelteTor.Common
             int slots = doc.SelectNodes("//EPCList/EPCChanSysCfg").Count;
             for (int i = 1; i <= slots; i++)
             {
-                gases.Add(new DevCfgItemStatus { Name = $"{ctrler.Name}{i}载气", TypeName = ctrler.TypeName, ID = $"{ctrler.Name}C{i}" });
+                gases.Add(new DevCfgItemStatus { Name = $"{ctrler.Name}{i}载气", ID = $"{ctrler.Name}C{i}" });
             }
             return gases;
         }
