@@ -84,7 +84,7 @@ namespace PelteTor.Common
             RespMsg msg = new RespMsg();
             string temp = fileName;
             string path = Path.GetDirectoryName(temp);
-            if (!Directory.Exists(path))
+            if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
             }
@@ -93,9 +93,9 @@ namespace PelteTor.Common
                 //创建WebRequest对象  
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
                 //获取Http响应  
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 //获取响应流  
-                System.IO.Stream responsestream = response.GetResponseStream();
+                using System.IO.Stream responsestream = response.GetResponseStream();
 
                 byte[] bArr = new byte[1024];
                 int iTotalSize;
@@ -113,7 +113,7 @@ namespace PelteTor.Common
                         System.Threading.Thread.Sleep(30);
                     }
                 }
-                FileStream fileobj = new System.IO.FileStream(temp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);// 本地创建一流（写）  
+                using FileStream fileobj = new System.IO.FileStream(temp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);// 本地创建一流（写）  
                 while (iTotalSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
                 {
                     fileobj.Write(bArr, 0, (int)iTotalSize);
@@ -123,7 +123,7 @@ namespace PelteTor.Common
                 }
                 fileobj.Close();
                 responsestream.Close();
-                msg.Result = true;
+                msg.Result = iTotalSize == 0;
             }
             catch (System.Exception e)
             {
@@ -141,8 +141,7 @@ namespace PelteTor.Common
             ByteArrayContent byteArray = new ByteArrayContent(filebyte);
             byteArray.Headers.Add("Content-Type", "application/octet-stream");
             multContent.Add(byteArray, "fileName", desfile);
-            HttpClient httpClient = new HttpClient() { BaseAddress = new Uri(url) };
-            var response = await httpClient.PostAsync("", multContent);
+            using var response = await client.PostAsync(url, multContent);
             if (response.StatusCode == HttpStatusCode.OK)
             {
                 string result = await response.Content.ReadAsStringAsync();
@@ -214,7 +213,7 @@ namespace PelteTor.Common
                         size_kb = dTotalSize / 1024;
                     }
                     responsestream.Close();
-                    result = true;
+                    result = iTotalSize == 0;
                     break;
                 }
                 catch (System.Exception e)
@@ -302,8 +301,9 @@ namespace PelteTor.Common
                     postStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
                     postStream.Close();
                 }
-                Stream s = request.GetResponse().GetResponseStream();
-                StreamReader sr = new StreamReader(s);
+                using WebResponse response = request.GetResponse();
+                using Stream s = response.GetResponseStream();
+                using StreamReader sr = new StreamReader(s);
                 String val = sr.ReadLine();
                 while (val != null)
                 {
@@ -311,8 +311,8 @@ namespace PelteTor.Common
                     {
                         ret = 1;
                     }
-                    val = sr.ReadLine();
                     Log.Info(val);
+                    val = sr.ReadLine();
                 }
                 s.Close();
                 sr.Close();
@@ -335,7 +335,6 @@ namespace PelteTor.Common
         /// </summary>
         public static async Task<T> HttpPostAsync<T>(string url, string jsonstr)
         {
-            HttpClient client = new HttpClient();
             string result;
             //发起函数调用
             if (string.IsNullOrEmpty(jsonstr))
@@ -366,9 +365,14 @@ namespace PelteTor.Common
             req.ContentType = "application/json";
             req.Method = type.ToUpper().ToString();
             byte[] postData = encoding.GetBytes(jsonstr);
-            req.ContentLength = postData.Length;
             if (req.Method != "GET")
-                req.GetRequestStream().Write(postData, 0, postData.Length);
+            {
+                req.ContentLength = postData.Length;
+                using (Stream reqStream = req.GetRequestStream())
+                {
+                    reqStream.Write(postData, 0, postData.Length);
+                }
+            }
             HttpWebResponse res = (HttpWebResponse)req.GetResponse();
             using (StreamReader sr = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
             {

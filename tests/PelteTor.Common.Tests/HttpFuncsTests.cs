@@ -52,16 +52,21 @@ namespace PelteTor.Common.Tests
         }
 
         [Fact]
-        public void HttpDownload_WritesTheFile_OrFailsOnAMissingOne()
+        public void HttpDownload_WritesTheFile_WithOrWithoutAFolder_OrFailsOnAMissingOne()
         {
             byte[] data = Serve("data.bin", 3000);
             int size = 0;
 
             var ok = HttpFuncs.HttpDownload(_server.Url + "files/data.bin", _dir + "sub/data.bin", ref size, CancellationToken.None);
             var missing = HttpFuncs.HttpDownload(_server.Url + "files/none.bin", _dir + "none.bin", ref size, CancellationToken.None);
+            string bare = Guid.NewGuid().ToString("N") + ".bin";
+            var noDir = HttpFuncs.HttpDownload(_server.Url + "files/data.bin", bare, ref size, CancellationToken.None);
 
             Assert.True(ok.Result);
             Assert.Equal(data, File.ReadAllBytes(_dir + "sub/data.bin"));
+            Assert.True(noDir.Result);
+            Assert.Equal(data, File.ReadAllBytes(bare));
+            File.Delete(bare);
             Assert.Equal(2, size);
             Assert.False(missing.Result);
             Assert.Contains("404", missing.Info);
