@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using PelteTor.DataDef;
 using PelteTor.Logger;
@@ -26,7 +27,7 @@ public class UARTHexBase
     private volatile bool bStopThread = false; private Thread _parseThread = null;
     private SerialPort _portUART = new SerialPort();
 
-    private Dictionary<List<byte>,ParseFunc> _parseFuncs = new Dictionary<List<byte>, ParseFunc>();
+    private Dictionary<List<byte>,ParseFunc> _parseFuncs = new Dictionary<List<byte>, ParseFunc>(EqualityComparer<List<byte>>.Create((a, b) => a.SequenceEqual(b), a => a.Count));
 
     public class ClientRecvd
     {
@@ -105,7 +106,8 @@ public class UARTHexBase
 
     /// <summary>
     /// Appends TerminalBytes to the caller's list in place before writing. lock(this) lets only one
-    /// send at a time set sSendCmd and wait. A waitTime of 0 returns an empty list without waiting,
+    /// send at a time set sSendCmd and wait; a reply signal still pending from an earlier send is
+    /// dropped before writing. A waitTime of 0 returns an empty list without waiting,
     /// and so does a timeout.
     /// </summary>
     public virtual List<byte> SendData(List<byte> bsSend, int waitTime = 0)
@@ -117,6 +119,7 @@ public class UARTHexBase
             {
                 bsSend.AddRange(TerminalBytes);
                 sSendCmd = ExtractCmd(bsSend);
+                while (_sem.WaitOne(0)) ;
                 if (!_portUART.IsOpen)
                 {
                     // Marking the link down and stopping the parse thread makes Run reopen the
@@ -227,14 +230,14 @@ public class UARTHexBase
     {
         try
         {
+            bIsRunning = false;
+            bIsConnect = false;
+            bStopThread = true;
             if (_portUART != null && _portUART.IsOpen)
             {
                 _portUART.DataReceived -= RecvThreadFunc;
                 _portUART.Close();
             }
-            bIsRunning = false;
-            bIsConnect = false;
-            bStopThread = true;
         }
         catch
         {
@@ -296,6 +299,9 @@ public class UARTHexBase
                         }
                         if (_portUART.IsOpen)
                         {
+                            // The parse thread of the last connection ends before a new one starts.
+                            bStopThread = true;
+                            _parseThread?.Join();
                             bStopThread = false;
                             _parseThread = new Thread(RecvParseThread);
        
@@ -385,9 +391,9 @@ public class UARTHexBase
                 }
                 lock (_recvList)
                 {
-                    // The current sSendCmd is queued with the frame, so a handler sees which
-                    // command it answers.
-                    _recvList.Add(new ClientRecvd(sSendCmd, sRecvBuff));
+                    // The current sSendCmd is queued with a copy of the frame, so a handler sees
+                    // which command it answers and the next frame does not overwrite it.
+                    _recvList.Add(new ClientRecvd(sSendCmd, new List<byte>(sRecvBuff)));
                 }
             }
             if (RecvMatchCmd(sSendCmd, sRecvBuff))

@@ -65,6 +65,7 @@ namespace PelteTor.Common.Tests
         private class CountingPort : UARTHexBase
         {
             public int HandShakes, Periods;
+            public ConcurrentQueue<List<byte>> Common = new ConcurrentQueue<List<byte>>();
 
             protected override bool HandShake()
             {
@@ -78,6 +79,17 @@ namespace PelteTor.Common.Tests
                 Thread.Sleep(20);
                 return true;
             }
+
+            protected override bool doCommon(List<byte> strCmd, List<byte> strParam)
+            {
+                Common.Enqueue(strParam);
+                return true;
+            }
+        }
+
+        private static int ParseThreads()
+        {
+            return Directory.GetDirectories("/proc/self/task").Count(t => File.Exists(t + "/comm") && File.ReadAllText(t + "/comm").Trim() == "UARTRecv");
         }
 
         [Fact]
@@ -92,28 +104,38 @@ namespace PelteTor.Common.Tests
             port.Init(device.PortName, 9600);
             Assert.True(WaitFor(() => port.IsConnected() && port.Periods > 2));
             var answer = port.SendData(new List<byte> { 0x02, 0x05 }, 2000);
-            port.SendData(cmd, 2000);
+            port.SendData(new List<byte>(cmd), 2000);
+            // Two frames that no send waits for: each handler keeps its own.
+            port.SendData(new List<byte> { 0x02, 0x06 });
+            Assert.True(WaitFor(() => port.Common.Count == 2));
+            port.SendData(new List<byte> { 0x02, 0x07 });
+            Assert.True(WaitFor(() => port.Common.Count == 3));
 
             Assert.Equal(new byte[] { 0xAA, 0x02, 0x05 }, answer);
             Assert.True(parsed.TryTake(out var frame, 5000));
             Assert.Equal(new byte[] { 0xAA, 0x01, 0x03 }, frame);
+            Assert.Equal(new[] { new byte[] { 0xAA, 0x02, 0x05 }, new byte[] { 0xAA, 0x02, 0x06 }, new byte[] { 0xAA, 0x02, 0x07 } }, port.Common.Select(a => a.ToArray()));
             port.DeInit();
             Assert.False(port.IsConnected());
             Assert.False(port.IsRunning());
         }
 
         [Fact]
-        public void SendData_WithNoAnswer_GivesEmptyAndReopensThePort()
+        public void SendData_WithNoAnswer_GivesEmptyAndReopensThePortWithOneParseThread()
         {
             var device = new PtyDevice();
             var port = new CountingPort();
             port.Init(device.PortName, 9600);
-            Assert.True(WaitFor(port.IsConnected));
+            Assert.True(WaitFor(() => port.IsConnected() && port.Periods > 0));
+            // The answer to a send that did not wait is not taken for the next one's.
+            port.SendData(new List<byte> { 0x02 });
+            Assert.True(WaitFor(() => port.Common.Count == 1));
 
             var answer = port.SendData(new List<byte> { 0xFF }, 200);
 
             Assert.Empty(answer);
             Assert.True(WaitFor(() => port.HandShakes == 2 && port.IsConnected()));
+            Assert.True(WaitFor(() => ParseThreads() == 1));
             port.DeInit();
         }
 
