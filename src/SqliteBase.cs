@@ -60,6 +60,7 @@ public class SqliteBase
             Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
             if (_conn != null)
             {
+                _conn.Dispose();
                 _conn = null;
             }
             // Callers get null on failure. CreateCommand on null then throws inside their try, and
@@ -102,15 +103,16 @@ public class SqliteBase
         var strErr = string.Empty;
         try
         {
-            var conn = new SQLiteConnection(ConnString);
+            using var conn = new SQLiteConnection(ConnString);
             conn.Open();
 
-            var command = new SQLiteCommand();
+            using var command = new SQLiteCommand();
             command.CommandText = "SELECT * FROM sqlite_master WHERE type='table' and name=@name";
             command.Parameters.AddWithValue("@name", sTable);
             command.Connection = conn;
 
-            // Disposed on return, so no open reader keeps the file locked for other connections.
+            // Disposed on return, like the command and the connection, so nothing keeps the file
+            // open or locked for other connections.
             using var dr = command.ExecuteReader();
             if (dr.Read())
             {
@@ -219,9 +221,9 @@ public class SqliteBase
         else
         {
             SQLiteTransaction trans = null;
-            try
+            lock (_objLock)
             {
-                lock (_objLock)
+                try
                 {
                     SQLiteConnection conn = CreateAndOpenConn();
                     using (SQLiteCommand cmd = conn.CreateCommand())
@@ -233,15 +235,15 @@ public class SqliteBase
                         trans.Commit();
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.Error("DB Error:" + ex.Message + ex.InnerException + ex.StackTrace);
-                sError = ex.Message;
-                res = -1;
-                if (trans != null)
+                catch (Exception ex)
                 {
-                    trans.Rollback();
+                    Log.Error("DB Error:" + ex.Message + ex.InnerException + ex.StackTrace);
+                    sError = ex.Message;
+                    res = -1;
+                    if (trans != null)
+                    {
+                        trans.Rollback();
+                    }
                 }
             }
         }
@@ -258,9 +260,9 @@ public class SqliteBase
         int res = 0;
         sError = string.Empty;
         SQLiteTransaction trans = null;
-        try
+        lock (_objLock)
         {
-            lock (_objLock)
+            try
             {
                 SQLiteConnection conn = CreateAndOpenConn();
                 using (SQLiteCommand cmd = conn.CreateCommand())
@@ -275,15 +277,15 @@ public class SqliteBase
                     trans.Commit();
                 }
             }
-        }
-        catch (Exception ex)
-        {
-            Log.Error("DB Error:" + ex.Message + ex.InnerException + ex.StackTrace);
-            sError = ex.Message;
-            res = -1;
-            if (trans != null)
+            catch (Exception ex)
             {
-                trans.Rollback();
+                Log.Error("DB Error:" + ex.Message + ex.InnerException + ex.StackTrace);
+                sError = ex.Message;
+                res = -1;
+                if (trans != null)
+                {
+                    trans.Rollback();
+                }
             }
         }
         return res > 0;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -56,12 +57,22 @@ namespace PelteTor.Common.Tests
             Assert.Equal(2L, SqliteBase.GetSingle(out err, "SELECT count(*) FROM t3"));
         }
 
+        /// <summary>
+        /// How many of this process's open files are the database file.
+        /// </summary>
+        private static int OpenHandles()
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(f => new FileInfo(f).LinkTarget == DbFile);
+        }
+
         [Fact]
-        public void TestTable_CreatesAMissingTable_AndTheFileIsEncrypted()
+        public void TestTable_CreatesAMissingTable_LeavesNoConnectionOpen_AndTheFileIsEncrypted()
         {
             Assert.True(SqliteBase.TestPwd());
+            int open = OpenHandles();
             Assert.False(SqliteBase.TestTable("t4"));
             Assert.True(SqliteBase.TestTable("t4"));
+            Assert.Equal(open, OpenHandles());
 
             byte[] head = new byte[15];
             using (var file = new FileStream(DbFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
