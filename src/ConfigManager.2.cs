@@ -144,11 +144,13 @@ namespace PelteTor.Common
         public static string GetNameWithoutDevType(string cfgfile)
         {
             var devtypes = GetDevTypes();
+            devtypes.Sort((a, b) => b.Length - a.Length);
 
             foreach (var devname in devtypes)
             {
-                // This strips "_" plus each type name, so "Foo_A1.xml" becomes "Foo.xml". The
-                // folder is listed again on every call.
+                // This strips "_" plus each type name, so "Foo_A1.xml" becomes "Foo.xml". Longer
+                // names go first, so "Foo_A10.xml" loses "_A10", not "_A1". The folder is listed
+                // again on every call.
                 if (cfgfile.Contains(devname))
                     cfgfile = cfgfile.Replace("_" + devname, "");
             }

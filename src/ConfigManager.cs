@@ -1000,10 +1000,10 @@ namespace PelteTor.Common
 					return "";
 				}
 				// The first item in list order with a non-blank name at index wins. Items with a
-				// blank name fall through to the next one.
+				// blank name, or with no parameter at index, fall through to the next one.
 				foreach (MtdItem item in items)
 				{
-					if (!string.IsNullOrWhiteSpace(item.Params[index].Name))
+					if (index < item.Params.Count && !string.IsNullOrWhiteSpace(item.Params[index].Name))
 					{
 						return item.Params[index].Name;
 					}
