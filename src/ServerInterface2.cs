@@ -281,8 +281,8 @@ namespace PelteTor.Common
                         {
                             // Second lookup with the second character replaced by 'X'. One key
                             // such as "CXssCN" then serves "C1ssCN", "C2ssCN" and so on. A name
-                            // shorter than two characters throws here.
-                            var cmd = sSplitCmd[0].Remove(1, 1).Insert(1, "X");
+                            // shorter than two characters, a blank line among them, goes to doCommon.
+                            var cmd = sSplitCmd[0].Length > 1 ? sSplitCmd[0].Remove(1, 1).Insert(1, "X") : sSplitCmd[0];
                             if (_parseFuncs.TryGetValue(cmd, out fun))
                             {
                                 fun(info.Client, sSplitCmd[0], sSplitCmd[1]);
