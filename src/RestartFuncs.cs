@@ -154,6 +154,7 @@ namespace PelteTor.Common
                     process.ErrorDataReceived += new DataReceivedEventHandler(Process_ErrorDataReceived);
                     Log.Info("Start to run command " + _params.Cmd + " " + _params.Params);
                     process.Start();
+                    process.BeginErrorReadLine();
                     process.WaitForExit();
                     process.Close();
                 }
