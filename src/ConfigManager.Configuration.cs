@@ -1,13 +1,6 @@
-using Microsoft.Extensions.Configuration;
-using NPOI.HSSF.UserModel;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;

@@ -1,10 +1,6 @@
-using NPOI.DDF;
-using NPOI.SS.UserModel;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Design.Serialization;
 using System.Linq;
-using System.Security.Policy;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;
 using PelteTor.Logger;
