@@ -30,13 +30,6 @@ namespace PelteTor.Common
         /// </summary>
         public int MaxWaitTime { get; set; } = 30;
     }
-    public static class OperatingSystem
-    {
-        public static bool IsLinux()
-        {
-            return System.OperatingSystem.IsLinux();
-        }
-    }
     public class RestartFuncs
     {
         private ClientInterface _client;
