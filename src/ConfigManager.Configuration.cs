@@ -36,16 +36,16 @@ namespace PelteTor.Common
                     {
                         itemtype = (int)PelteTor.DataDef.EnumExtension.ParseFromDesc<DET_TYPE>(detname);
                     }
-                    string m_moduleId = "";
+                    string moduleId = "";
                     // Any IPPort containing "9002" selects 2 as the first GetModuleID argument. An
                     // empty or other IPPort selects 1.
                     if (item.IPPort.Contains("9002"))
                     {
-                        m_moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
+                        moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
                     }
                     else
                     {
-                        m_moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
+                        moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
                     }
 
                     var SysCfgPath = CopyAndGetSysCfgPath(status, itemcfg, $"{i + 1}");
@@ -69,16 +69,16 @@ namespace PelteTor.Common
                         // The name placeholder is replaced before "D1", so the later replace also
                         // applies to text the name replacement has just inserted.
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/F6800SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/F6800SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
 
                         // The temperature zone is found by the name "<detector>温度". Its ID must
                         // contain the controller's name. If either lookup fails, the template's
                         // "仪器内部温控" source label is left as is.
-                        var fidT = status.Therms.Find(a => a.Name == item.Name + "温度");
-                        if (fidT != null)
+                        var detTherm = status.Therms.Find(a => a.Name == item.Name + "温度");
+                        if (detTherm != null)
                         {
-                            var ctrl = status.Controllers.Find(a => fidT.ID.Contains(a.Name));
+                            var ctrl = status.Controllers.Find(a => detTherm.ID.Contains(a.Name));
                             if (ctrl != null)
                             {
                                 InitModules_ShowInfo($"{item.Name}将点火温度的来源名称改为{ctrl.Name}");
@@ -92,13 +92,13 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "NPD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/F6200SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/F6200SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
 
-                        var fidT = status.Therms.Find(a => a.Name == item.Name + "温度");
-                        if (fidT != null)
+                        var detTherm = status.Therms.Find(a => a.Name == item.Name + "温度");
+                        if (detTherm != null)
                         {
-                            var ctrl = status.Controllers.Find(a => fidT.ID.Contains(a.Name));
+                            var ctrl = status.Controllers.Find(a => detTherm.ID.Contains(a.Name));
                             if (ctrl != null)
                             {
                                 InitModules_ShowInfo($"{item.Name}将NPD温度的来源名称改为{ctrl.Name}");
@@ -112,8 +112,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "TCD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/T6800SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/T6800SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
 
                         // Accepts either the reference-gas or the carrier-gas channel, whichever
                         // comes first in EPCChans.
@@ -138,8 +138,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "ECD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/E6800SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/E6800SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
                     }
                     else if (itemcfg.Type.Contains("P6800"))
                     {
@@ -148,8 +148,8 @@ namespace PelteTor.Common
 
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/P6800SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/P6800SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
 
                         // Unlike the other detector types, these lookups are not null-checked. A
                         // P6800 detector needs an EPC channel named "<name>载气" and a GPIO named
@@ -197,22 +197,22 @@ namespace PelteTor.Common
                         {
                             epctype = (int)PelteTor.DataDef.EnumExtension.ParseFromDesc<EPC_TYPE>(epcname);
                         }
-                        string m_moduleId = "";
+                        string moduleId = "";
                         if (item.IPPort.Contains("9002"))
                         {
-                            m_moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
+                            moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
                         }
                         else
                         {
-                            m_moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
+                            moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
                         }
 
                         InitModules_ShowInfo($"{item.Name}将配置中名称改为{item.Name}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "EPC_M1", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/G6800SysCfg/ModuleId", m_moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", m_moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, $"/G6800SysCfg/ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
 
                         // Each G6800 has three channel slots, looked up by ID "<controller>C1" to
                         // "C3". Missing ones are flagged Ignored rather than removed, so the
@@ -358,13 +358,13 @@ namespace PelteTor.Common
 
                 InitModules_ShowInfo("---------------配置通用模块---------------");
                 //copy设备级配置文件
-                var DevSysCfgCfgPath = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/DevCfgSysCfg_{status.CfgName}.xml";
+                var DevSysCfgPath = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/DevCfgSysCfg_{status.CfgName}.xml";
                 var DevUsrCfgPath = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/DevCfgUsrCfg_{status.CfgName}.xml";
                 // SavePath is concatenated without a separator, so it must already end with one.
                 // The device-level template is overwritten if present.
-                File.Copy(DevSysCfgCfgPath, status.SavePath + "DevCfgSysCfg.xml", true);
+                File.Copy(DevSysCfgPath, status.SavePath + "DevCfgSysCfg.xml", true);
                 mConfig.XmlWrite(status.SavePath + "DevCfgUsrCfg.xml", usrCfg);
-                Log.Info("devsysPath:" + DevSysCfgCfgPath);
+                Log.Info("devsysPath:" + DevSysCfgPath);
                 Log.Info("devusrPath:" + DevUsrCfgPath);
                 Log.Info("status.SavePath:" + status.SavePath);
                 Log.Info(("Path:" + mConfig.GetRootPath() + $"/SysCfg/DevConfigs/{status.CfgName}/").Replace('\\', '/'));
@@ -586,9 +586,9 @@ namespace PelteTor.Common
                 {
                     if (!file.Contains("ErrorSysCfg"))
                     {
-                        XmlDocument error1 = new XmlDocument();
-                        error1.Load(file);
-                        var errors = error1.SelectNodes("//ErrorCfg");
+                        XmlDocument fileDoc = new XmlDocument();
+                        fileDoc.Load(file);
+                        var errors = fileDoc.SelectNodes("//ErrorCfg");
                         foreach (var item in errors)
                         {
                             var tempitem = (item as XmlNode);
@@ -618,15 +618,15 @@ namespace PelteTor.Common
                 mConfig.SetXmlStr(mainformsyscfgpath, "/MainFormSysCfg/ShowDeviceUI", status.ShowDeviceUI.ToString().ToLower());
 
                 InitModules_ShowInfo("配置总览界面");
-                var UsrCfgPath1 = syscfg.UserUIs.Find(a => a.Name == status.UsrTableName);
-                var SysCfgPath1 = CopyAndGetSysCfgPath(status, UsrCfgPath1);
-                var usrPath1 = CopyAndGetUsrCfgPath(status, UsrCfgPath1);
-                mConfig.SetXmlStr(SysCfgPath1, "/UsrTableSysCfg/Name", status.UserUIText);
+                var UsrTableCfg = syscfg.UserUIs.Find(a => a.Name == status.UsrTableName);
+                var UsrTableSysCfgPath = CopyAndGetSysCfgPath(status, UsrTableCfg);
+                var UsrTableUsrCfgPath = CopyAndGetUsrCfgPath(status, UsrTableCfg);
+                mConfig.SetXmlStr(UsrTableSysCfgPath, "/UsrTableSysCfg/Name", status.UserUIText);
                 for (var i = 0; i < status.Detectors.Count; i++)
                 {
                     var det = status.Detectors[i];
                     var itemcfg = syscfg.Detectors.Find(a => a.Name == det.TypeName);
-                    mConfig.ReplaceXmlStr(SysCfgPath1, $"FID({i + 1})", det.Name);
+                    mConfig.ReplaceXmlStr(UsrTableSysCfgPath, $"FID({i + 1})", det.Name);
                     var detunit = "pA";
                     if (itemcfg.Type.Contains("T6800"))
                     {
@@ -636,13 +636,13 @@ namespace PelteTor.Common
                     {
                         detunit = "Hz";
                     }
-                    mConfig.SetXmlStr(SysCfgPath1, $"/UsrTableSysCfg/PlotCfg/PlotChannel[@Name='{det.Name}']/@YUnit", detunit);
+                    mConfig.SetXmlStr(UsrTableSysCfgPath, $"/UsrTableSysCfg/PlotCfg/PlotChannel[@Name='{det.Name}']/@YUnit", detunit);
                 }
                 // The overview plot holds 3 channels. Unused ones are removed from the highest
                 // position down. With more than 3 detectors nothing is removed.
                 for (var i = 2; i >= status.Detectors.Count; i--)
                 {
-                    mConfig.RemoveXmlNodes(SysCfgPath1, $"/UsrTableSysCfg/PlotCfg/PlotChannel[{i + 1}]");
+                    mConfig.RemoveXmlNodes(UsrTableSysCfgPath, $"/UsrTableSysCfg/PlotCfg/PlotChannel[{i + 1}]");
                 }
                 // SysStates slots are 1-based. Detectors fill them first without limit.
                 // Controllers and base items only fill up to slot 9. With 4 detectors and 6
@@ -651,8 +651,8 @@ namespace PelteTor.Common
                 for (var i = 0; i < status.Detectors.Count; i++)
                 {
                     var det = status.Detectors[i];
-                    mConfig.SetXmlStr(SysCfgPath1, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", det.Name + "信号采集");
-                    mConfig.SetXmlStr(usrPath1, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", det.Name + "信号采集");
+                    mConfig.SetXmlStr(UsrTableSysCfgPath, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", det.Name + "信号采集");
+                    mConfig.SetXmlStr(UsrTableUsrCfgPath, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", det.Name + "信号采集");
                     count++;
                 }
 
@@ -663,8 +663,8 @@ namespace PelteTor.Common
                         break;
                     }
                     var item = status.Controllers[i];
-                    mConfig.SetXmlStr(SysCfgPath1, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", item.Name);
-                    mConfig.SetXmlStr(usrPath1, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", item.Name);
+                    mConfig.SetXmlStr(UsrTableSysCfgPath, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", item.Name);
+                    mConfig.SetXmlStr(UsrTableUsrCfgPath, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", item.Name);
                     count++;
                 }
 
@@ -678,8 +678,8 @@ namespace PelteTor.Common
                     // slot. The same rule applies to the module list below.
                     if (!string.IsNullOrWhiteSpace(cfg.Type))
                     {
-                        mConfig.SetXmlStr(SysCfgPath1, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", cfg.Name);
-                        mConfig.SetXmlStr(usrPath1, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", cfg.Name);
+                        mConfig.SetXmlStr(UsrTableSysCfgPath, $"/UsrTableSysCfg/SysStates/ElementCfg[{count}]/@Name", cfg.Name);
+                        mConfig.SetXmlStr(UsrTableUsrCfgPath, $"/UsrTableUsrCfg/SysStates/ResultItem[{count}]/@Name", cfg.Name);
                         count++;
                     }
                 }
@@ -778,15 +778,15 @@ namespace PelteTor.Common
                 mConfig.XmlWrite(filepath, sysctrl);
 
                 InitModules_ShowInfo("---------------配置默认积分校正参数---------------");
-                var filepath1 = status.SavePath + $"UsrCfg/DefaultIntergParam/";
-                var tempath1 = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/ConfigLib/UsrCfg/DefaultIntergParam/";
-                if (!Directory.Exists(filepath1))
+                var integParamPath = status.SavePath + $"UsrCfg/DefaultIntergParam/";
+                var integParamLibPath = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/ConfigLib/UsrCfg/DefaultIntergParam/";
+                if (!Directory.Exists(integParamPath))
                 {
-                    Directory.CreateDirectory(filepath1);
+                    Directory.CreateDirectory(integParamPath);
                 }
-                File.Copy(tempath1 + "Info.xml", filepath1 + "Info.xml", true);
-                File.Copy(tempath1 + "Method.xml", filepath1 + "Method.xml", true);
-                File.Copy(tempath1 + "Result.xml", filepath1 + "Result.xml", true);
+                File.Copy(integParamLibPath + "Info.xml", integParamPath + "Info.xml", true);
+                File.Copy(integParamLibPath + "Method.xml", integParamPath + "Method.xml", true);
+                File.Copy(integParamLibPath + "Result.xml", integParamPath + "Result.xml", true);
                 for (int i = 0; i < status.Detectors.Count; i++)
                 {
                     var det = status.Detectors[i];
@@ -801,11 +801,11 @@ namespace PelteTor.Common
                     }
                     // Files are renamed to the detector name, so detector names must be valid file
                     // names.
-                    File.Copy(tempath1 + $"{name}_Calibs.xml", filepath1 + $"{nname}_Calibs.xml", true);
-                    File.Copy(tempath1 + $"{name}_Events.xml", filepath1 + $"{nname}_Events.xml", true);
-                    File.Copy(tempath1 + $"{name}_Peaks.xml", filepath1 + $"{nname}_Peaks.xml", true);
-                    File.Copy(tempath1 + $"{name}_RawData.raw", filepath1 + $"{nname}_RawData.raw", true);
-                    mConfig.ReplaceXmlStr(filepath1 + "Info.xml", $"FID({i + 1})", det.Name);
+                    File.Copy(integParamLibPath + $"{name}_Calibs.xml", integParamPath + $"{nname}_Calibs.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_Events.xml", integParamPath + $"{nname}_Events.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_Peaks.xml", integParamPath + $"{nname}_Peaks.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_RawData.raw", integParamPath + $"{nname}_RawData.raw", true);
+                    mConfig.ReplaceXmlStr(integParamPath + "Info.xml", $"FID({i + 1})", det.Name);
                     var detunit = "pA";
                     if (detcfg.Type.Contains("T6800"))
                     {
@@ -815,7 +815,7 @@ namespace PelteTor.Common
                     {
                         detunit = "Hz";
                     }
-                    mConfig.SetXmlStr(filepath1 + "Info.xml", $"/DataInfo/List/ChannelInfo[@Name='{det.Name}']/@YUnit", detunit);
+                    mConfig.SetXmlStr(integParamPath + "Info.xml", $"/DataInfo/List/ChannelInfo[@Name='{det.Name}']/@YUnit", detunit);
                 }
                 // Info.xml holds 5 channels. Unused ones are removed from the highest position
                 // down, and failures are ignored.
@@ -823,7 +823,7 @@ namespace PelteTor.Common
                 {
                     try
                     {
-                        mConfig.RemoveXmlNodes(filepath1 + "Info.xml", $"/DataInfo/List/ChannelInfo[{i + 1}]");
+                        mConfig.RemoveXmlNodes(integParamPath + "Info.xml", $"/DataInfo/List/ChannelInfo[{i + 1}]");
                     }
                     catch { }
                 }

@@ -82,7 +82,7 @@ namespace PelteTor.Common
             return cfg;
         }
 
-        RespMsg UpdateMtdViewItem_Detecotr(MtdSysCfg mtdCfg, ViewState cfg, DevCfgItemStatus det)
+        RespMsg UpdateMtdViewItem_Detector(MtdSysCfg mtdCfg, ViewState cfg, DevCfgItemStatus det)
         {
             return UpdateMtdViewItem_Module(mtdCfg, cfg, "FID", det);
         }

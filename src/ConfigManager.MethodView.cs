@@ -27,9 +27,9 @@ namespace PelteTor.Common
                 var mtdCfg = CalMtdSysCfg(sysCfg, status);
 
                 //炉膛信息更新到GridView中
-                var thernOven = status.Therms.Find(a => a.Name == "炉膛温度");
+                var ovenTherm = status.Therms.Find(a => a.Name == "炉膛温度");
                 // The oven items are added only when a therm is named exactly "炉膛温度".
-                if (thernOven != null)
+                if (ovenTherm != null)
                 {
                     UpdateViewItem(viewState.BindList, new ViewItem()
                     {
@@ -84,7 +84,7 @@ namespace PelteTor.Common
                 for (int i = 0; i < status.Detectors.Count; i++)
                 {
                     var det = status.Detectors[i];
-                    UpdateMtdViewItem_Detecotr(mtdCfg, viewState, det);
+                    UpdateMtdViewItem_Detector(mtdCfg, viewState, det);
                 }
 
                 for (int i = 0; i < status.Inlets.Count; i++)

@@ -14,7 +14,7 @@ namespace PelteTor.Common
 		/// Writes the view entries and live bindings for one detector into cfg. Result is true
 		/// unless an exception was caught and logged, in which case Info holds its message.
 		/// </summary>
-		private RespMsg UpdateDevViewItem_Detecotr(ViewState cfg, DevCfg.DevCfgItemStatus det)
+		private RespMsg UpdateDevViewItem_Detector(ViewState cfg, DevCfg.DevCfgItemStatus det)
 		{
 			RespMsg rsp = new RespMsg();
 			try
@@ -27,7 +27,7 @@ namespace PelteTor.Common
 				ControlStatus panel = CreateControlStatus("panel" + ctrename, true, "", det.Name);
 				// This is checked on the binding rather than on ctrename, because ctrename has
 				// already had "FPD" rewritten to "FID" and would never match.
-				bool ispRiorFlame = panel.Binding.Contains("FPD");
+				bool isFPD = panel.Binding.Contains("FPD");
 				// A hidden tab page is recorded by clearing its Parent rather than by a Visible
 				// entry. Every other control gets a Visible entry of "true" or "false".
 				if (panel.Name.Contains("tabPage") && !panel.Visible)
@@ -108,13 +108,13 @@ namespace PelteTor.Common
 						// Only an FPD shows the AD panel, with an auxiliary temperature in °C. An
 						// FID writes no AD entries at all, so the value written inside this block
 						// is always "true".
-						if (ispRiorFlame)
+						if (isFPD)
 						{
 							UpdateViewItem(cfg.ViewList, new ViewItem
 							{
 								ctrlname = "panel" + ctrename + "AD",
 								element = "Visible",
-								mString = ispRiorFlame ? "true" : "false"
+								mString = isFPD ? "true" : "false"
 							});
 							UpdateViewItem(cfg.ViewList, new ViewItem
 							{
@@ -493,94 +493,94 @@ namespace PelteTor.Common
 					case "MMI":
 						{
 							// Replace removes every "panel" in the name, not only the prefix.
-							string ctrlname2 = panel.Name.Replace("panel", "");
+							string inletCtrlname = panel.Name.Replace("panel", "");
 							// Column flow controls reuse the inlet's control name with the type
-							// swapped for "Col". If panel.Name is "panelSSLF", ctrlname2 is "SSLF"
-							// and ctrlnameCol is "ColF", giving "labelColFFlow".
-							string ctrlnameCol = ctrlname2.Replace(inlet.TypeName, "Col");
+							// swapped for "Col". If panel.Name is "panelSSLF", inletCtrlname is "SSLF"
+							// and colCtrlname is "ColF", giving "labelColFFlow".
+							string colCtrlname = inletCtrlname.Replace(inlet.TypeName, "Col");
 							// The column flow key comes from inlet.Name with its parentheses kept
 							// and the type replaced by "色谱柱": "SSL(F)" gives the key "色谱柱(F)流量".
-							string inletNameC = inlet.Name.Replace(inlet.TypeName, "色谱柱");
+							string colName = inlet.Name.Replace(inlet.TypeName, "色谱柱");
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname2 + "TF",
+								ctrlname = "label" + inletCtrlname + "TF",
 								element = "Text",
 								name = panel.Binding + "总流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname2 + "TF",
+								ctrlname = "panel" + inletCtrlname + "TF",
 								element = "ForeColor",
 								name = panel.Binding + "总流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname2 + "SF",
+								ctrlname = "label" + inletCtrlname + "SF",
 								element = "Text",
 								name = panel.Binding + "分流流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname2 + "SF",
+								ctrlname = "panel" + inletCtrlname + "SF",
 								element = "ForeColor",
 								name = panel.Binding + "分流流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname2 + "PF",
+								ctrlname = "label" + inletCtrlname + "PF",
 								element = "Text",
 								name = panel.Binding + "吹扫流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname2 + "PF",
+								ctrlname = "panel" + inletCtrlname + "PF",
 								element = "ForeColor",
 								name = panel.Binding + "吹扫流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname2 + "Pres",
+								ctrlname = "label" + inletCtrlname + "Pres",
 								element = "Text",
 								name = panel.Binding + "压力",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname2 + "Pres",
+								ctrlname = "panel" + inletCtrlname + "Pres",
 								element = "ForeColor",
 								name = panel.Binding + "压力",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlnameCol + "Flow",
+								ctrlname = "label" + colCtrlname + "Flow",
 								element = "Text",
-								name = inletNameC + "流量",
+								name = colName + "流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlnameCol + "Flow",
+								ctrlname = "panel" + colCtrlname + "Flow",
 								element = "ForeColor",
-								name = inletNameC + "流量",
+								name = colName + "流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname2 + "Temp",
+								ctrlname = "label" + inletCtrlname + "Temp",
 								element = "Text",
 								name = panel.Binding + "温度",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname2 + "Temp",
+								ctrlname = "panel" + inletCtrlname + "Temp",
 								element = "ForeColor",
 								name = panel.Binding + "温度",
 								type = "mColor"
@@ -590,75 +590,75 @@ namespace PelteTor.Common
 					// This binds the same readouts as the split inlets, except split flow.
 					case "PPIP":
 						{
-							string ctrlname3 = panel.Name.Replace("panel", "");
-							string ctrlnameCol2 = ctrlname3.Replace("PPIP", "Col");
-							string inletNameC2 = inlet.Name.Replace("PPIP", "色谱柱");
+							string inletCtrlname = panel.Name.Replace("panel", "");
+							string colCtrlname = inletCtrlname.Replace("PPIP", "Col");
+							string colName = inlet.Name.Replace("PPIP", "色谱柱");
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname3 + "TF",
+								ctrlname = "label" + inletCtrlname + "TF",
 								element = "Text",
 								name = panel.Binding + "总流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname3 + "TF",
+								ctrlname = "panel" + inletCtrlname + "TF",
 								element = "ForeColor",
 								name = panel.Binding + "总流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname3 + "PF",
+								ctrlname = "label" + inletCtrlname + "PF",
 								element = "Text",
 								name = panel.Binding + "吹扫流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname3 + "PF",
+								ctrlname = "panel" + inletCtrlname + "PF",
 								element = "ForeColor",
 								name = panel.Binding + "吹扫流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname3 + "Pres",
+								ctrlname = "label" + inletCtrlname + "Pres",
 								element = "Text",
 								name = panel.Binding + "压力",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname3 + "Pres",
+								ctrlname = "panel" + inletCtrlname + "Pres",
 								element = "ForeColor",
 								name = panel.Binding + "压力",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlnameCol2 + "Flow",
+								ctrlname = "label" + colCtrlname + "Flow",
 								element = "Text",
-								name = inletNameC2 + "流量",
+								name = colName + "流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlnameCol2 + "Flow",
+								ctrlname = "panel" + colCtrlname + "Flow",
 								element = "ForeColor",
-								name = inletNameC2 + "流量",
+								name = colName + "流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname3 + "Temp",
+								ctrlname = "label" + inletCtrlname + "Temp",
 								element = "Text",
 								name = panel.Binding + "温度",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname3 + "Temp",
+								ctrlname = "panel" + inletCtrlname + "Temp",
 								element = "ForeColor",
 								name = panel.Binding + "温度",
 								type = "mColor"
@@ -669,61 +669,61 @@ namespace PelteTor.Common
 					// column flow and temperature are bound.
 					case "COC":
 						{
-							string ctrlname4 = panel.Name.Replace("panel", "");
-							string ctrlnameCol3 = ctrlname4.Replace("COC", "Col");
-							string inletNameC3 = inlet.Name.Replace("COC", "色谱柱");
+							string inletCtrlname = panel.Name.Replace("panel", "");
+							string colCtrlname = inletCtrlname.Replace("COC", "Col");
+							string colName = inlet.Name.Replace("COC", "色谱柱");
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname4 + "PF",
+								ctrlname = "label" + inletCtrlname + "PF",
 								element = "Text",
 								name = panel.Binding + "吹扫流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname4 + "PF",
+								ctrlname = "panel" + inletCtrlname + "PF",
 								element = "ForeColor",
 								name = panel.Binding + "吹扫流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname4 + "Pres",
+								ctrlname = "label" + inletCtrlname + "Pres",
 								element = "Text",
 								name = panel.Binding + "压力",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname4 + "Pres",
+								ctrlname = "panel" + inletCtrlname + "Pres",
 								element = "ForeColor",
 								name = panel.Binding + "压力",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlnameCol3 + "Flow",
+								ctrlname = "label" + colCtrlname + "Flow",
 								element = "Text",
-								name = inletNameC3 + "流量",
+								name = colName + "流量",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlnameCol3 + "Flow",
+								ctrlname = "panel" + colCtrlname + "Flow",
 								element = "ForeColor",
-								name = inletNameC3 + "流量",
+								name = colName + "流量",
 								type = "mColor"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "label" + ctrlname4 + "Temp",
+								ctrlname = "label" + inletCtrlname + "Temp",
 								element = "Text",
 								name = panel.Binding + "温度",
 								type = "mDouble"
 							});
 							UpdateViewItem(cfg.BindList, new ViewItem
 							{
-								ctrlname = "panel" + ctrlname4 + "Temp",
+								ctrlname = "panel" + inletCtrlname + "Temp",
 								element = "ForeColor",
 								name = panel.Binding + "温度",
 								type = "mColor"
@@ -931,7 +931,7 @@ namespace PelteTor.Common
 				for (int a = 0; a < sts.Detectors.Count; a++)
 				{
 					DevCfgItemStatus det = sts.Detectors[a];
-					UpdateDevViewItem_Detecotr(cfg, det);
+					UpdateDevViewItem_Detector(cfg, det);
 				}
 				for (int i = 0; i < sts.Inlets.Count; i++)
 				{

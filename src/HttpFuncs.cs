@@ -97,9 +97,9 @@ namespace PelteTor.Common
                 using System.IO.Stream responsestream = response.GetResponseStream();
 
                 byte[] bArr = new byte[1024];
-                int iTotalSize;
-                iTotalSize = responsestream.Read(bArr, 0, (int)bArr.Length);
-                int dTotalSize = 0;
+                int readSize;
+                readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                int totalSize = 0;
                 if (File.Exists(temp))
                 {
                     File.Delete(temp);
@@ -113,16 +113,16 @@ namespace PelteTor.Common
                     }
                 }
                 using FileStream fileobj = new System.IO.FileStream(temp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);// 本地创建一流（写）  
-                while (iTotalSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
+                while (readSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
                 {
-                    fileobj.Write(bArr, 0, (int)iTotalSize);
-                    dTotalSize += iTotalSize;
-                    iTotalSize = responsestream.Read(bArr, 0, (int)bArr.Length);
-                    size_kb = dTotalSize / 1024;
+                    fileobj.Write(bArr, 0, (int)readSize);
+                    totalSize += readSize;
+                    readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                    size_kb = totalSize / 1024;
                 }
                 fileobj.Close();
                 responsestream.Close();
-                msg.Result = iTotalSize == 0;
+                msg.Result = readSize == 0;
             }
             catch (System.Exception e)
             {
@@ -200,19 +200,19 @@ namespace PelteTor.Common
                     responsestream = response.GetResponseStream();
 
                     byte[] bArr = new byte[1024];
-                    int iTotalSize;
-                    iTotalSize = responsestream.Read(bArr, 0, (int)bArr.Length);
-                    int dTotalSize = 0;
+                    int readSize;
+                    readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                    int totalSize = 0;
 
-                    while (iTotalSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
+                    while (readSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
                     {
-                        fileobj.Write(bArr, 0, (int)iTotalSize);
-                        dTotalSize += iTotalSize;
-                        iTotalSize = responsestream.Read(bArr, 0, (int)bArr.Length);
-                        size_kb = dTotalSize / 1024;
+                        fileobj.Write(bArr, 0, (int)readSize);
+                        totalSize += readSize;
+                        readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                        size_kb = totalSize / 1024;
                     }
                     responsestream.Close();
-                    result = iTotalSize == 0;
+                    result = readSize == 0;
                     break;
                 }
                 catch (System.Exception e)

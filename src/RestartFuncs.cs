@@ -98,11 +98,11 @@ namespace PelteTor.Common
             {
                 _client.SendData(_params.Cmd);
                 Log.Info("Send restart comand:" + _params.Cmd);
-                for (int ii = _params.MaxWaitTime, i = 0; i < ii; i++)
+                for (int maxWait = _params.MaxWaitTime, i = 0; i < maxWait; i++)
                 {
                     Thread.Sleep(1000);
                     _restartInfo.Information = string.Format(Localizer["重启中,已等待{0}秒"],i);
-                    _restartInfo.Percent = i * 100 / ii;
+                    _restartInfo.Percent = i * 100 / maxWait;
                     if (i > 5 && _client.IsConnected())
                     {
                         _restartInfo.Information = Localizer["重启成功"];
@@ -152,11 +152,11 @@ namespace PelteTor.Common
                     process.Close();
                 }
 
-                for (int ii = _params.MaxWaitTime, i = 0; i < ii; i++)
+                for (int maxWait = _params.MaxWaitTime, i = 0; i < maxWait; i++)
                 {
                     Thread.Sleep(1000);
                     _restartInfo.Information = string.Format(Localizer["重启中,已等待{0}秒"],i);
-                    _restartInfo.Percent = i * 100 / ii;
+                    _restartInfo.Percent = i * 100 / maxWait;
                 }
 
                 _restartInfo.Information = Localizer["重启成功"];
