@@ -31,21 +31,21 @@ namespace PelteTor.Common
                     int itemtype = i;
                     // Picks the first DET_TYPE description contained in the detector name. If none
                     // matches, itemtype keeps the loop index i.
-                    var detname = PelteTor.DataDef.EnumExtension.GetDescs<DET_TYPE>().FirstOrDefault(item.Name.Contains);
+                    var detname = EnumExtension.GetDescs<DET_TYPE>().FirstOrDefault(item.Name.Contains);
                     if (!string.IsNullOrEmpty(detname))
                     {
-                        itemtype = (int)PelteTor.DataDef.EnumExtension.ParseFromDesc<DET_TYPE>(detname);
+                        itemtype = (int)EnumExtension.ParseFromDesc<DET_TYPE>(detname);
                     }
                     string moduleId = "";
                     // Any IPPort containing "9002" selects 2 as the first GetModuleID argument. An
                     // empty or other IPPort selects 1.
                     if (item.IPPort.Contains("9002"))
                     {
-                        moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
+                        moduleId = GetModuleID(2, Convert.ToInt32(item.ID), ModuleCategory.检测器, itemtype).ToString();
                     }
                     else
                     {
-                        moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.检测器, itemtype).ToString();
+                        moduleId = GetModuleID(1, Convert.ToInt32(item.ID), ModuleCategory.检测器, itemtype).ToString();
                     }
 
                     var SysCfgPath = CopyAndGetSysCfgPath(status, itemcfg, $"{i + 1}");
@@ -69,8 +69,8 @@ namespace PelteTor.Common
                         // The name placeholder is replaced before "D1", so the later replace also
                         // applies to text the name replacement has just inserted.
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/F6800SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/F6800SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
 
                         // The temperature zone is found by the name "<detector>温度". Its ID must
                         // contain the controller's name. If either lookup fails, the template's
@@ -82,7 +82,7 @@ namespace PelteTor.Common
                             if (ctrl != null)
                             {
                                 InitModules_ShowInfo($"{item.Name}将点火温度的来源名称改为{ctrl.Name}");
-                                mConfig.ReplaceXmlStr(SysCfgPath, $"仪器内部温控", ctrl.Name);
+                                mConfig.ReplaceXmlStr(SysCfgPath, "仪器内部温控", ctrl.Name);
                             }
                         }
                     }
@@ -92,8 +92,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "NPD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/F6200SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/F6200SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
 
                         var detTherm = status.Therms.Find(a => a.Name == item.Name + "温度");
                         if (detTherm != null)
@@ -102,7 +102,7 @@ namespace PelteTor.Common
                             if (ctrl != null)
                             {
                                 InitModules_ShowInfo($"{item.Name}将NPD温度的来源名称改为{ctrl.Name}");
-                                mConfig.ReplaceXmlStr(SysCfgPath, $"仪器内部温控", ctrl.Name);
+                                mConfig.ReplaceXmlStr(SysCfgPath, "仪器内部温控", ctrl.Name);
                             }
                         }
                     }
@@ -112,8 +112,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "TCD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/T6800SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/T6800SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
 
                         // Accepts either the reference-gas or the carrier-gas channel, whichever
                         // comes first in EPCChans.
@@ -124,7 +124,7 @@ namespace PelteTor.Common
                             if (ctrl != null)
                             {
                                 InitModules_ShowInfo($"{item.Name}将TCD参考气的来源名称改为{ctrl.Name}");
-                                mConfig.ReplaceXmlStr(SysCfgPath, $"EPC模块", ctrl.Name);
+                                mConfig.ReplaceXmlStr(SysCfgPath, "EPC模块", ctrl.Name);
                                 // Only changes text if the template's "<name>参考气" label differs
                                 // from the found channel's name, for example when the carrier
                                 // channel was matched.
@@ -138,8 +138,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "ECD(1)", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/E6800SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/E6800SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
                     }
                     else if (itemcfg.Type.Contains("P6800"))
                     {
@@ -148,8 +148,8 @@ namespace PelteTor.Common
 
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/P6800SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/P6800SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
 
                         // Unlike the other detector types, these lookups are not null-checked. A
                         // P6800 detector needs an EPC channel named "<name>载气" and a GPIO named
@@ -158,13 +158,13 @@ namespace PelteTor.Common
                         var epcchan = status.EPCChans.Find(a => a.Name == item.Name + "载气");
                         var ctrl = status.Controllers.Find(a => epcchan.ID.Contains(a.Name));
 
-                        mConfig.SetXmlStr(UsrCfgPath, $"/P6800UsrCfg/EPCName", ctrl.Name);
-                        mConfig.SetXmlStr(UsrCfgPath, $"/P6800UsrCfg/EPCChanName", epcchan.Name);
+                        mConfig.SetXmlStr(UsrCfgPath, "/P6800UsrCfg/EPCName", ctrl.Name);
+                        mConfig.SetXmlStr(UsrCfgPath, "/P6800UsrCfg/EPCChanName", epcchan.Name);
 
                         var iochan = status.GPIOs.Find(a => a.Name == item.Name + "开关");
                         var ctrlIO = status.Controllers.Find(a => iochan.ID.Contains(a.Name));
-                        mConfig.SetXmlStr(UsrCfgPath, $"/P6800UsrCfg/CtrlName", ctrlIO.Name);
-                        mConfig.SetXmlStr(UsrCfgPath, $"/P6800UsrCfg/CtrlIOName", iochan.Name);
+                        mConfig.SetXmlStr(UsrCfgPath, "/P6800UsrCfg/CtrlName", ctrlIO.Name);
+                        mConfig.SetXmlStr(UsrCfgPath, "/P6800UsrCfg/CtrlIOName", iochan.Name);
                     }
 
                     InitModules_ShowInfo($"{item.Name}配置完成");
@@ -192,27 +192,27 @@ namespace PelteTor.Common
                         var epctype = i;
                         // Same fallback as for detectors: with no EPC_TYPE description in the
                         // name, the loop index is used.
-                        var epcname = PelteTor.DataDef.EnumExtension.GetDescs<EPC_TYPE>().FirstOrDefault(item.Name.Contains);
+                        var epcname = EnumExtension.GetDescs<EPC_TYPE>().FirstOrDefault(item.Name.Contains);
                         if (!string.IsNullOrEmpty(epcname))
                         {
-                            epctype = (int)PelteTor.DataDef.EnumExtension.ParseFromDesc<EPC_TYPE>(epcname);
+                            epctype = (int)EnumExtension.ParseFromDesc<EPC_TYPE>(epcname);
                         }
                         string moduleId = "";
                         if (item.IPPort.Contains("9002"))
                         {
-                            moduleId = GetModuleID(2, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
+                            moduleId = GetModuleID(2, Convert.ToInt32(item.ID), ModuleCategory.控制器, epctype).ToString();
                         }
                         else
                         {
-                            moduleId = GetModuleID(1, Convert.ToInt32(item.ID), PelteTor.DataDef.ModuleCategory.控制器, epctype).ToString();
+                            moduleId = GetModuleID(1, Convert.ToInt32(item.ID), ModuleCategory.控制器, epctype).ToString();
                         }
 
                         InitModules_ShowInfo($"{item.Name}将配置中名称改为{item.Name}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "EPC_M1", item.Name);//修改名称
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D1", $"D{item.ID}");
-                        mConfig.SetXmlStr(SysCfgPath, $"/G6800SysCfg/ModuleId", moduleId.ToString());
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", moduleId.ToString());
+                        mConfig.SetXmlStr(SysCfgPath, "/G6800SysCfg/ModuleId", moduleId);
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", moduleId);
 
                         // Each G6800 has three channel slots, looked up by ID "<controller>C1" to
                         // "C3". Missing ones are flagged Ignored rather than removed, so the
@@ -238,8 +238,8 @@ namespace PelteTor.Common
                         mConfig.ReplaceXmlStr(SysCfgPath, "D5", $"D{item.ID}");
                         // The module id is built from the controller's list index, not from
                         // GetModuleID. Index 0 gives "40" and index 12 gives "412".
-                        mConfig.SetXmlStr(SysCfgPath, $"/P60040SysCfg/ModuleId", $"4{i}");
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", $"4{i}");
+                        mConfig.SetXmlStr(SysCfgPath, "/P60040SysCfg/ModuleId", $"4{i}");
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", $"4{i}");
                         // Counts down from 11 so that "温区11" and "温区10" are replaced before "温区1";
                         // going upward, replacing "温区1" first would also rewrite the start of
                         // "温区10" and "温区11", and those zones would no longer match.
@@ -290,8 +290,8 @@ namespace PelteTor.Common
                         InitModules_ShowInfo($"{item.Name}将配置中ID改为D{item.ID}");
                         mConfig.ReplaceXmlStr(SysCfgPath, "D5", $"D{item.ID}");
                         // Also index-based: controller index 1 gives "2001".
-                        mConfig.SetXmlStr(SysCfgPath, $"/P2000SysCfg/ModuleId", $"200{i}");
-                        mConfig.SetXmlStrList(SysCfgPath, $"//ErrorList/ErrorCfg/@ModuleId", $"200{i}");
+                        mConfig.SetXmlStr(SysCfgPath, "/P2000SysCfg/ModuleId", $"200{i}");
+                        mConfig.SetXmlStrList(SysCfgPath, "//ErrorList/ErrorCfg/@ModuleId", $"200{i}");
 
                         for (var index = 0; index < 6; index++)
                         {
@@ -368,9 +368,9 @@ namespace PelteTor.Common
                 Log.Info("devusrPath:" + DevUsrCfgPath);
                 Log.Info("status.SavePath:" + status.SavePath);
                 Log.Info(("Path:" + mConfig.GetRootPath() + $"/SysCfg/DevConfigs/{status.CfgName}/").Replace('\\', '/'));
-                Log.Info(status.SavePath.Replace('\\', '/') ?? "");
+                Log.Info(status.SavePath.Replace('\\', '/'));
 
-                mConfig.CopyDirectory((mConfig.GetRootPath() + $"/SysCfg/DevConfigs/{status.CfgName}/").Replace('\\', '/'), status.SavePath.Replace('\\', '/') ?? "");
+                mConfig.CopyDirectory((mConfig.GetRootPath() + $"/SysCfg/DevConfigs/{status.CfgName}/").Replace('\\', '/'), status.SavePath.Replace('\\', '/'));
                 // The device plugin folder is copied only when a DLL name is set and its folder
                 // exists under Plugins.
                 if (!string.IsNullOrEmpty(status.DeviceDllName) && Directory.Exists((mConfig.GetRootPath() + $"/Plugins/{status.DeviceDllName}").Replace('\\', '/')))
@@ -567,12 +567,12 @@ namespace PelteTor.Common
                         mtdcfg.List.RemoveAt(i);
                     }
                 }
-                mConfig.XmlWrite(status.SavePath + $"SysCfg/MtdSysCfg.xml", mtdcfg);
+                mConfig.XmlWrite(status.SavePath + "SysCfg/MtdSysCfg.xml", mtdcfg);
                 InitModules_ShowInfo("方法配置完成");
 
                 InitModules_ShowInfo("---------------配置错误模块---------------");
                 //写入报警配置
-                var errorfile = status.SavePath + $"SysCfg/ErrorSysCfg.xml";
+                var errorfile = status.SavePath + "SysCfg/ErrorSysCfg.xml";
                 XmlDocument error = new XmlDocument();
                 error.Load(errorfile);
                 // The template must contain /ErrorSysCfg/List. A null node here would make
@@ -582,27 +582,26 @@ namespace PelteTor.Common
                 // MtdSysCfg.xml just written. Every file there must be loadable XML, or the run
                 // fails. The target file is skipped so its own entries are not duplicated into
                 // itself.
-                foreach (var file in Directory.GetFiles(status.SavePath + $"SysCfg/"))
+                foreach (var file in Directory.GetFiles(status.SavePath + "SysCfg/"))
                 {
                     if (!file.Contains("ErrorSysCfg"))
                     {
                         XmlDocument fileDoc = new XmlDocument();
                         fileDoc.Load(file);
                         var errors = fileDoc.SelectNodes("//ErrorCfg");
-                        foreach (var item in errors)
+                        foreach (XmlNode item in errors)
                         {
-                            var tempitem = (item as XmlNode);
                             // ErrorCfg nodes belong to another XmlDocument, so they must be
                             // deep-imported into this one before AppendChild. Appending a node
                             // owned by a different document throws.
-                            var newnode = error.ImportNode(tempitem, true);
+                            var newnode = error.ImportNode(item, true);
                             errorXmlNode.AppendChild(newnode);
                         }
                     }
                 }
                 error.Save(errorfile);
                 InitModules_ShowInfo("---------------配置UI模块---------------");
-                var mainformsyscfgpath = status.SavePath + $"SysCfg/MainFormSysCfg.xml";
+                var mainformsyscfgpath = status.SavePath + "SysCfg/MainFormSysCfg.xml";
                 mConfig.SetXmlStr(mainformsyscfgpath, "/MainFormSysCfg/DeviceName", status.DeviceName);
                 // The chosen method, user table and history table names must exist in their syscfg
                 // lists, since Find's result is dereferenced.
@@ -685,8 +684,8 @@ namespace PelteTor.Common
                 }
 
                 InitModules_ShowInfo("---------------配置系统控制---------------");
-                var filepath = status.SavePath + $"SysCfg/SysCtrlSysCfg.xml";
-                var sysctrl = (mConfig.XmlRead(filepath, typeof(SysCtrlSysCfg)) as PelteTor.DataDef.SysCtrlSysCfg);
+                var filepath = status.SavePath + "SysCfg/SysCtrlSysCfg.xml";
+                var sysctrl = mConfig.XmlRead(filepath, typeof(SysCtrlSysCfg)) as SysCtrlSysCfg;
                 // The template's lists are cleared so that only entries for the configured
                 // hardware remain.
                 sysctrl.RawDataName.Clear();
@@ -778,8 +777,8 @@ namespace PelteTor.Common
                 mConfig.XmlWrite(filepath, sysctrl);
 
                 InitModules_ShowInfo("---------------配置默认积分校正参数---------------");
-                var integParamPath = status.SavePath + $"UsrCfg/DefaultIntergParam/";
-                var integParamLibPath = mConfig.GetRootPath() + $"/SysCfg/DevConfigs/ConfigLib/UsrCfg/DefaultIntergParam/";
+                var integParamPath = status.SavePath + "UsrCfg/DefaultIntergParam/";
+                var integParamLibPath = mConfig.GetRootPath() + "/SysCfg/DevConfigs/ConfigLib/UsrCfg/DefaultIntergParam/";
                 if (!Directory.Exists(integParamPath))
                 {
                     Directory.CreateDirectory(integParamPath);
@@ -794,17 +793,16 @@ namespace PelteTor.Common
                     // Only T6800 uses the TCD templates. Every other type, including E6800, copies
                     // the FID ones, although their units still differ.
                     var name = "FID";
-                    var nname = det.Name;
                     if (detcfg.Type.Contains("T6800"))
                     {
                         name = "TCD";
                     }
                     // Files are renamed to the detector name, so detector names must be valid file
                     // names.
-                    File.Copy(integParamLibPath + $"{name}_Calibs.xml", integParamPath + $"{nname}_Calibs.xml", true);
-                    File.Copy(integParamLibPath + $"{name}_Events.xml", integParamPath + $"{nname}_Events.xml", true);
-                    File.Copy(integParamLibPath + $"{name}_Peaks.xml", integParamPath + $"{nname}_Peaks.xml", true);
-                    File.Copy(integParamLibPath + $"{name}_RawData.raw", integParamPath + $"{nname}_RawData.raw", true);
+                    File.Copy(integParamLibPath + $"{name}_Calibs.xml", integParamPath + $"{det.Name}_Calibs.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_Events.xml", integParamPath + $"{det.Name}_Events.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_Peaks.xml", integParamPath + $"{det.Name}_Peaks.xml", true);
+                    File.Copy(integParamLibPath + $"{name}_RawData.raw", integParamPath + $"{det.Name}_RawData.raw", true);
                     mConfig.ReplaceXmlStr(integParamPath + "Info.xml", $"FID({i + 1})", det.Name);
                     var detunit = "pA";
                     if (detcfg.Type.Contains("T6800"))

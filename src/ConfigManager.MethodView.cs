@@ -161,8 +161,7 @@ namespace PelteTor.Common
             if (string.IsNullOrWhiteSpace(cfg.SysCfgFile)) return "";//无相应的方法配置要求
 
             var savePath = status.SavePath;
-            var newname = status.CfgName;
-            
+
             // addinfo goes in before the extension, so "Foo.xml" with "2" becomes "Foo2.xml".
             var destFileName = GetNameWithoutDevType(cfg.SysCfgFile).Replace(".xml", addinfo + ".xml");
 
@@ -188,7 +187,6 @@ namespace PelteTor.Common
             try
             {
                 var savePath = status.SavePath;
-                var newname = status.CfgName;
 
                 var destFileName = GetNameWithoutDevType(cfg.UsrCfgFile).Replace(".xml", addinfo + ".xml");
 

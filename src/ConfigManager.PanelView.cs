@@ -4,7 +4,6 @@ using System.Linq;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;
 using PelteTor.Logger;
-using DevCfg = PelteTor.DataDef.DevConfig;
 
 namespace PelteTor.Common
 {
@@ -14,7 +13,7 @@ namespace PelteTor.Common
 		/// Writes the view entries and live bindings for one detector into cfg. Result is true
 		/// unless an exception was caught and logged, in which case Info holds its message.
 		/// </summary>
-		private RespMsg UpdateDevViewItem_Detector(ViewState cfg, DevCfg.DevCfgItemStatus det)
+		private RespMsg UpdateDevViewItem_Detector(ViewState cfg, DevCfgItemStatus det)
 		{
 			RespMsg rsp = new RespMsg();
 			try
@@ -455,7 +454,7 @@ namespace PelteTor.Common
 		/// Writes the view entries and live bindings for one inlet into cfg, with the same Result
 		/// and Info rules as the detector version.
 		/// </summary>
-		private RespMsg UpdateDevViewItem_Inlet(ViewState cfg, DevCfg.DevCfgItemStatus inlet)
+		private RespMsg UpdateDevViewItem_Inlet(ViewState cfg, DevCfgItemStatus inlet)
 		{
 			RespMsg rsp = new RespMsg();
 			try
@@ -879,21 +878,21 @@ namespace PelteTor.Common
 				// The oven fan and oven temperature are bound for every configuration.
 				UpdateViewItem(cfg.BindList, new ViewItem
 				{
-					ctrlname = $"ovenFan",
+					ctrlname = "ovenFan",
 					element = "Status",
 					name = "炉膛风扇",
 					type = "mBool"
 				});
 				UpdateViewItem(cfg.BindList, new ViewItem
 				{
-					ctrlname = $"labelCol1Temp",
+					ctrlname = "labelCol1Temp",
 					element = "Text",
 					name = "炉膛温度",
 					type = "mDouble"
 				});
 				UpdateViewItem(cfg.BindList, new ViewItem
 				{
-					ctrlname = $"panelCol1Temp",
+					ctrlname = "panelCol1Temp",
 					element = "ForeColor",
 					name = "炉膛温度",
 					type = "mColor"

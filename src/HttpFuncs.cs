@@ -64,8 +64,7 @@ namespace PelteTor.Common
                     stream.Write(data, 0, data.Length);
                 }
             }
-            var response = request.GetResponse();
-            return response as HttpWebResponse;
+            return request.GetResponse() as HttpWebResponse;
         }
 
         public static string GetResponseString(HttpWebResponse webresponse)
@@ -73,16 +72,14 @@ namespace PelteTor.Common
             using (Stream s = webresponse.GetResponseStream())
             {
                 StreamReader reader = new StreamReader(s, Encoding.UTF8);
-                var code = reader.ReadToEnd();
-                return code;
+                return reader.ReadToEnd();
             }
         }
 
         public static RespMsg HttpDownload(string url, string fileName, ref int size_kb, System.Threading.CancellationToken cts)
         {
             RespMsg msg = new RespMsg();
-            string temp = fileName;
-            string path = Path.GetDirectoryName(temp);
+            string path = Path.GetDirectoryName(fileName);
             if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -94,37 +91,36 @@ namespace PelteTor.Common
                 //获取Http响应  
                 using HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 //获取响应流  
-                using System.IO.Stream responsestream = response.GetResponseStream();
+                using Stream responsestream = response.GetResponseStream();
 
                 byte[] bArr = new byte[1024];
-                int readSize;
-                readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                int readSize = responsestream.Read(bArr, 0, bArr.Length);
                 int totalSize = 0;
-                if (File.Exists(temp))
+                if (File.Exists(fileName))
                 {
-                    File.Delete(temp);
-                    Log.Info("删除文件" + temp);
+                    File.Delete(fileName);
+                    Log.Info("删除文件" + fileName);
                 }
                 for (int i = 0; i < 10; i++)
                 {
-                    if (File.Exists(temp))
+                    if (File.Exists(fileName))
                     {
                         System.Threading.Thread.Sleep(30);
                     }
                 }
-                using FileStream fileobj = new System.IO.FileStream(temp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);// 本地创建一流（写）  
+                using FileStream fileobj = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);// 本地创建一流（写）  
                 while (readSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
                 {
-                    fileobj.Write(bArr, 0, (int)readSize);
+                    fileobj.Write(bArr, 0, readSize);
                     totalSize += readSize;
-                    readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                    readSize = responsestream.Read(bArr, 0, bArr.Length);
                     size_kb = totalSize / 1024;
                 }
                 fileobj.Close();
                 responsestream.Close();
                 msg.Result = readSize == 0;
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 msg.Info = e.Message + e.InnerException?.ToString() + e.StackTrace;
                 Log.Error(e);
@@ -156,17 +152,16 @@ namespace PelteTor.Common
         }
         public static bool HttpDownloadWithParam(string url, string fileName, IDictionary<string, string> parameters, ref int size_kb, System.Threading.CancellationToken cts)
         {
-            string temp = fileName;
             bool result = false;
             for (int i = 0; i < 3; i++)
             {
-                if (File.Exists(temp))
+                if (File.Exists(fileName))
                 {
-                    File.Delete(temp);
+                    File.Delete(fileName);
                 }
 
-                FileStream fileobj = new System.IO.FileStream(temp, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                System.IO.Stream responsestream = null;
+                FileStream fileobj = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                Stream responsestream = null;
                 try
                 {
                     var request = WebRequest.Create(url) as HttpWebRequest;
@@ -200,22 +195,21 @@ namespace PelteTor.Common
                     responsestream = response.GetResponseStream();
 
                     byte[] bArr = new byte[1024];
-                    int readSize;
-                    readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                    int readSize = responsestream.Read(bArr, 0, bArr.Length);
                     int totalSize = 0;
 
                     while (readSize > 0 && !cts.IsCancellationRequested)  //下载过程中，取消下载
                     {
-                        fileobj.Write(bArr, 0, (int)readSize);
+                        fileobj.Write(bArr, 0, readSize);
                         totalSize += readSize;
-                        readSize = responsestream.Read(bArr, 0, (int)bArr.Length);
+                        readSize = responsestream.Read(bArr, 0, bArr.Length);
                         size_kb = totalSize / 1024;
                     }
                     responsestream.Close();
                     result = readSize == 0;
                     break;
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     Log.Error(e.Message + e.InnerException?.ToString() + e.StackTrace);
                     if (e.Message.Contains("(500)"))
@@ -234,7 +228,7 @@ namespace PelteTor.Common
                         responsestream.Close();
                     }
                 }
-                Log.Info(string.Format("[SYS] try to download {0} for {1} times", temp, i + 1));
+                Log.Info(string.Format("[SYS] try to download {0} for {1} times", fileName, i + 1));
             }
             return result;
         }
@@ -271,7 +265,6 @@ namespace PelteTor.Common
             request.Timeout = 300000;
             request.ContentType = "multipart/form-data; boundary=" + strBoundary;
             long length = fileStream.Length + postHeaderBytes.Length + endBoundaryBytes.Length;//需要上传的文件总长度  
-            long fileLength = fileStream.Length;
             request.ContentLength = length;
 
             //每次上传4k  
@@ -281,7 +274,6 @@ namespace PelteTor.Common
                 int bufferLength = 4096;
                 byte[] buffer = new byte[bufferLength];
                 long filesize = 0;
-                DateTime dtStart = DateTime.Now;
                 int size = r.Read(buffer, 0, bufferLength);
                 using (Stream postStream = request.GetRequestStream())
                 {
@@ -292,7 +284,6 @@ namespace PelteTor.Common
                         postStream.Write(buffer, 0, size);
                         filesize += size;
                         progressBar = (int)(filesize * 100 / length);
-                        double realspeed = (DateTime.Now - dtStart).TotalSeconds;
                         System.Threading.Thread.Sleep(1);
                         size = r.Read(buffer, 0, bufferLength);
                     }
@@ -316,7 +307,7 @@ namespace PelteTor.Common
                 s.Close();
                 sr.Close();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
                 ret = 0;
@@ -362,7 +353,7 @@ namespace PelteTor.Common
             req.Timeout = 5 * 1000;
             req.Accept = "text/html,application/xhtml+xml,*/*";
             req.ContentType = "application/json";
-            req.Method = type.ToUpper().ToString();
+            req.Method = type.ToUpper();
             byte[] postData = encoding.GetBytes(jsonstr);
             if (req.Method != "GET")
             {

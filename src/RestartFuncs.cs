@@ -140,11 +140,11 @@ namespace PelteTor.Common
                     process.StartInfo.RedirectStandardOutput = false;
                     process.StartInfo.RedirectStandardInput = true;
                     process.StartInfo.RedirectStandardError = true;
-                    process.StartInfo.WorkingDirectory = System.Environment.CurrentDirectory;
+                    process.StartInfo.WorkingDirectory = Environment.CurrentDirectory;
                     process.StartInfo.FileName = _params.Cmd;
                     process.StartInfo.Arguments = _params.Params;
                     process.EnableRaisingEvents = true;
-                    process.ErrorDataReceived += new DataReceivedEventHandler(Process_ErrorDataReceived);
+                    process.ErrorDataReceived += Process_ErrorDataReceived;
                     Log.Info("Start to run command " + _params.Cmd + " " + _params.Params);
                     process.Start();
                     process.BeginErrorReadLine();

@@ -194,8 +194,7 @@ namespace PelteTor.Common
             {
                 // A change in the connection count is reported under the fixed name "CMssCN", with
                 // the current client count as the payload.
-                string cmd = "CMssCN";
-                ConnectedEvent.Invoke(cmd, mServer.GetClientNum());
+                ConnectedEvent.Invoke("CMssCN", mServer.GetClientNum());
             }
         }
 
@@ -303,7 +302,6 @@ namespace PelteTor.Common
 
         private bool doCommon(string client, string strCmd, string strParam)
         {
-            string[] sSplitParam = { strParam };
             return true;
         }
     }

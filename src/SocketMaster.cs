@@ -66,7 +66,6 @@ public class SocketMaster : ClientInterface
 
     public override string[] SplitRecv(string strRecv)
     {
-        string[] paramSplit = { sSendCmd, strRecv };
-        return paramSplit;
+        return new string[] { sSendCmd, strRecv };
     }
 }

@@ -100,7 +100,6 @@ public class SqliteBase
     public static bool TestTable(string sTable)
     {
         var isExist = false;
-        var strErr = string.Empty;
         try
         {
             using var conn = new SQLiteConnection(ConnString);
@@ -131,7 +130,6 @@ public class SqliteBase
         }
         catch (Exception ex)
         {
-            strErr = ex.Message;
             Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
         }
         return isExist;

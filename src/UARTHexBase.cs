@@ -367,7 +367,7 @@ public class UARTHexBase
     /// Runs on the SerialPort event thread. It reads up to 1024 bytes, appends them to sRecvTemp
     /// and cuts one frame off the front.
     /// </summary>
-    protected virtual void RecvThreadFunc(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
+    protected virtual void RecvThreadFunc(object sender, SerialDataReceivedEventArgs e)
     {
         try
         {
