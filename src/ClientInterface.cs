@@ -23,7 +23,8 @@ public class ClientInterface
     public string TerminalStr = "\n";
     public bool IsAutoReConnect = true;
 
-    private Thread _runThread = null; private bool bIsRunning = false;
+    private Thread _runThread = null;
+    private bool bIsRunning = false;
     private TcpClient _client = null;
     private string sIP = "127.0.0.1";
     private int iPort = 0;

@@ -21,10 +21,12 @@ public class UARTHexBase
     public delegate bool ParseFunc(List<byte> strCmd, List<byte> strParam);
 
     protected uint PeriodCount = 0;
-    private Thread _runThread = null;   private bool bIsRunning = false;
+    private Thread _runThread = null;
+    private bool bIsRunning = false;
     protected bool bIsConnect = false;
 
-    private volatile bool bStopThread = false; private Thread _parseThread = null;
+    private volatile bool bStopThread = false;
+    private Thread _parseThread = null;
     private SerialPort _portUART = new SerialPort();
 
     private Dictionary<List<byte>,ParseFunc> _parseFuncs = new Dictionary<List<byte>, ParseFunc>(EqualityComparer<List<byte>>.Create((a, b) => a.SequenceEqual(b), a => a.Count));
@@ -36,7 +38,7 @@ public class UARTHexBase
 
         public ClientRecvd()
         {
-            
+
         }
 
         public ClientRecvd(List<byte> c, List<byte> p)
@@ -46,18 +48,20 @@ public class UARTHexBase
         }
     }
     private List<ClientRecvd> _recvList = new List<ClientRecvd>();
-   
+
     /// <summary>
     /// Maximum count of 1: at most one reply signal can be pending. A second Release throws, and
     /// RecvThreadFunc ignores that.
     /// </summary>
-    private Semaphore _sem = new Semaphore(0, 1); private List<byte> sRecvTemp = [];
+    private Semaphore _sem = new Semaphore(0, 1);
+    private List<byte> sRecvTemp = [];
     protected List<byte> sSendCmd = [];
     protected List<byte> sRecvBuff = [];
 
     private string sPortName = "COM1";
     private int iBaudrate = 9600;
-    public List<byte> TerminalBytes = [];    public bool IsAutoReConnect = true;
+    public List<byte> TerminalBytes = [];
+    public bool IsAutoReConnect = true;
     public UARTHexBase()
     {
     }
@@ -304,9 +308,7 @@ public class UARTHexBase
                             _parseThread?.Join();
                             bStopThread = false;
                             _parseThread = new Thread(RecvParseThread);
-       
                             _parseThread.Name = "UARTRecv";
-						
                             _parseThread.IsBackground = true;
                             _parseThread.Start();
 
@@ -321,9 +323,7 @@ public class UARTHexBase
                         // then stop the parse thread so the next attempt starts a fresh one.
                         if (!bIsConnect)
                         {
-                           
- 
-                             _portUART.Close();
+                            _portUART.Close();
                             // Each WaitOne(100) takes one pending signal. The loop ends once 100
                             // ms pass with none.
                             do
@@ -331,7 +331,6 @@ public class UARTHexBase
 
                             } while (_sem.WaitOne(100));
                             bStopThread = true;
-                                                      
                         }
                         ConnectTried();
                     }
@@ -381,7 +380,8 @@ public class UARTHexBase
             var cmdLength = GetRecvCmdLength(sRecvTemp);
             lock (sRecvBuff)
             {
-                sRecvBuff.Clear();                if (cmdLength > 0)
+                sRecvBuff.Clear();
+                if (cmdLength > 0)
                 {
                     for (int i = 0; i < cmdLength; i++)
                     {
@@ -450,7 +450,7 @@ public class UARTHexBase
                     Thread.Sleep(100);
                     continue;
                 }
-	
+
                 // Handlers are looked up by the command bytes. Frames with no handler go to
                 // doCommon.
                 if (_parseFuncs.TryGetValue(recv.Cmd, out var fun) && fun!=null)
