@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using PelteTor.DataDef;
 using PelteTor.DataDef.DevConfig;
 using PelteTor.Logger;

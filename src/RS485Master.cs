@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PelteTor.Logger;
 
 namespace PelteTor.Common;
 

@@ -74,10 +74,9 @@ public class SqliteBase
     /// </summary>
     public static bool TestPwd()
     {
-        var strErr = string.Empty;
         try
         {
-            GetDataTable(out strErr, "SELECT name FROM sqlite_master WHERE type='table'");
+            GetDataTable(out var strErr, "SELECT name FROM sqlite_master WHERE type='table'");
             if (string.IsNullOrEmpty(strErr)) return true;
             if (strErr.Contains("encrypted"))
             {
@@ -88,7 +87,6 @@ public class SqliteBase
         }
         catch (Exception ex)
         {
-            strErr = ex.Message;
             Log.Error(ex.Message + ex.InnerException + ex.StackTrace);
         }
         return false;

@@ -1,5 +1,4 @@
 using System;
-using PelteTor.Common;
 using Xunit;
 
 namespace PelteTor.Common.Tests
